@@ -46,8 +46,11 @@ namespace BrabeRex.Lite {
             if(feed==null) File.Delete(path); else File.WriteAllText(path,JsonConvert.SerializeObject(feed));
         }
         public static object Article(string title,string url) { return new{Title=title,Excerpt=title+" excerpt",Url=url}; }
-        public static string Mono(string arguments) {
-            return "\""+Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"BrabeRexLite.exe")+"\" "+arguments;
+        /// <summary>Starts the built launcher under Mono, as the README does, and waits for it to end.</summary>
+        public static void RunLauncher(string arguments) {
+            string exe=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"BrabeRexLite.exe");
+            using(Process run=Process.Start(new ProcessStartInfo("mono","\""+exe+"\" "+arguments){UseShellExecute=false}))
+                Assert.True(run.WaitForExit(60000));
         }
     }
 
@@ -154,8 +157,7 @@ namespace BrabeRex.Lite {
         [Fact]
         public void Ui_smoke_start_writes_a_png_of_the_given_size() {
             string png=Path.Combine(Path.GetTempPath(),Guid.NewGuid()+".png");
-            using(Process run=Process.Start(new ProcessStartInfo("mono",Ui.Mono("--ui-smoke \""+png+"\" 640 480 1")){UseShellExecute=false}))
-                Assert.True(run.WaitForExit(60000));
+            Ui.RunLauncher("--ui-smoke \""+png+"\" 640 480 1");
             using(Image image=Image.FromFile(png)) {
                 Assert.Equal(ImageFormat.Png,image.RawFormat);
                 Assert.Equal(new Size(640,480),image.Size);
@@ -170,11 +172,9 @@ namespace BrabeRex.Lite {
             string launcher=Path.Combine(folder,"launcher.sh"),update=Path.Combine(folder,"update.sh");
             File.WriteAllText(launcher,"#!/bin/sh\n"); File.WriteAllText(update,"#!/bin/sh\ntouch \"$0.started\"\n");
             Process.Start("chmod","+x "+launcher+" "+update).WaitForExit();
-            using(Process run=Process.Start(new ProcessStartInfo("mono",Ui.Mono("--apply-update "+update+" "+launcher)){UseShellExecute=false}))
-                Assert.True(run.WaitForExit(60000));
+            Ui.RunLauncher("--apply-update "+update+" "+launcher);
             Assert.Equal(File.ReadAllText(update),File.ReadAllText(launcher));
-            Ui.Pump(()=>File.Exists(launcher+".started"));
-            Assert.True(File.Exists(launcher+".started"));
+            Assert.True(SpinWait.SpinUntil(()=>File.Exists(launcher+".started"),20000));
         }
         [Fact]
         public void Wrong_arguments_or_a_missing_update_throw() {

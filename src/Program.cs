@@ -47,7 +47,7 @@ namespace BrabeRex.Lite {
                     timer.Tick+=delegate {
                         timer.Stop();
                         using(Bitmap bitmap=new Bitmap(window.Width,window.Height)) {
-                            window.DrawToBitmap(bitmap,window.ClientRectangle);
+                            window.DrawToBitmap(bitmap,new Rectangle(Point.Empty,window.Size));
                             bitmap.Save(args[1]);
                         }
                         window.Close(); timer.Dispose();

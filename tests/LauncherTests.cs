@@ -158,9 +158,11 @@ namespace BrabeRex.Lite {
         public void Ui_smoke_start_writes_a_png_of_the_given_size() {
             string png=Path.Combine(Path.GetTempPath(),Guid.NewGuid()+".png");
             Ui.RunLauncher("--ui-smoke \""+png+"\" 640 480 1");
-            using(Image image=Image.FromFile(png)) {
+            using(Bitmap image=new Bitmap(png)) {
                 Assert.Equal(ImageFormat.Png,image.RawFormat);
                 Assert.Equal(new Size(640,480),image.Size);
+                // The whole window is drawn, up to its bottom right corner.
+                Assert.Equal(255,image.GetPixel(639,479).A);
             }
         }
     }
